@@ -1,0 +1,3 @@
+namespace StingrayDbMasking.Models;
+
+public enum MaskFunctionType { Default, Email, Partial, Random, Custom }

@@ -1,0 +1,6 @@
+namespace StingrayDbMasking.Models;
+
+public sealed class ProfileUser
+{
+    public string UserName { get; init; } = "";
+}

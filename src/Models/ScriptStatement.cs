@@ -1,0 +1,3 @@
+namespace StingrayDbMasking.Models;
+
+public sealed record ScriptStatement(string Sql, string Description);
