@@ -79,10 +79,8 @@ public abstract class MaskingProviderBase
     {
         foreach (var rule in plan.Profile.Rules)
         {
-            var column = plan.Schema.Tables
-                .Where(t => t.Schema.Equals(rule.Schema, StringComparison.OrdinalIgnoreCase) && t.Name.Equals(rule.Table, StringComparison.OrdinalIgnoreCase))
-                .SelectMany(t => t.Columns)
-                .FirstOrDefault(c => c.Name.Equals(rule.Column, StringComparison.OrdinalIgnoreCase));
+            var column = plan.Schema.Tables.Where(t => t.Schema == rule.Schema && t.Name == rule.Table)
+                .SelectMany(t => t.Columns).FirstOrDefault(c => c.Name == rule.Column);
             if (column == null) warnings.Add($"{rule.Key}: column not found; rule skipped.");
             else if (!column.IsMaskable) warnings.Add($"{rule.Key}: not maskable{(column.NotMaskableReason is { } why ? $" ({why})" : "")}; rule skipped.");
             else yield return (rule, column, rule.Function);
