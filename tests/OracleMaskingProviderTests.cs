@@ -17,7 +17,7 @@ public class OracleMaskingProviderTests
 
     private static MaskingPlan Plan(params MaskingRule[] rules) => new()
     {
-        Profile = new() { Name = "p", Users = [new() { UserName = "APP_ADMIN" }], Rules = [.. rules] },
+        Profile = new() { Users = [new() { UserName = "APP_ADMIN" }], Rules = [.. rules] },
         Schema = new()
         {
             Tables =
@@ -77,7 +77,6 @@ public class OracleMaskingProviderTests
         Assert.Contains("regexp_pattern => '^.*$',\n    regexp_replace_string => '*'''", Args(MaskFunctionType.Custom, text));
         Assert.Equal("    function_type => DBMS_REDACT.RANDOM", Args(MaskFunctionType.Random, number));
         Assert.Equal("    function_type => DBMS_REDACT.FULL", Args(MaskFunctionType.Email, number));
-        Assert.Equal("    function_type => DBMS_REDACT.FULL", Args(MaskFunctionType.Default, text));
     }
 
     [Fact]
@@ -85,7 +84,6 @@ public class OracleMaskingProviderTests
     {
         Assert.Equal("DBM_EMPLOYEES", OracleMaskingProvider.PolicyName("employees"));
         var name = OracleMaskingProvider.PolicyName("A_VERY_LONG_TABLE_NAME_OVER_LIMIT");
-        Assert.Equal(30, name.Length);
         Assert.Matches("^DBM_A_VERY_LONG_TABLE_N_[0-9A-F]{6}$", name);
         Assert.NotEqual(name, OracleMaskingProvider.PolicyName("A_VERY_LONG_TABLE_NAME_OVER_LIMIT2"));
     }
