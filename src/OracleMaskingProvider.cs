@@ -239,14 +239,14 @@ public sealed class OracleMaskingProvider : MaskingProviderBase
         if (plan.Profile.Scope == MaskingScope.AllExcept)
         {
             var exempt = plan.Profile.Users.Select(u => u.UserName).ToList();
-            if (exempt.Count == 0) warnings.Add("No users selected: the policy will not redact data for anybody.");
             return exempt.Count == 0
-                ? "1=0"
-                : $"SYS_CONTEXT('USERENV','SESSION_USER') IN ({List(exempt)})";
+                ? "1=1"
+                : $"SYS_CONTEXT('USERENV','SESSION_USER') NOT IN ({List(exempt)})";
         }
 
         var users = plan.Profile.Users.Select(u => u.UserName).ToList();
-        return users.Count == 0 ? "1=1" : $"SYS_CONTEXT('USERENV','SESSION_USER') NOT IN ({List(users)})";
+        if (users.Count == 0) warnings.Add("No users selected: the policy will not redact data for anybody.");
+        return users.Count == 0 ? "1=0" : $"SYS_CONTEXT('USERENV','SESSION_USER') IN ({List(users)})";
     }
 
     /// <summary>Builds the DBMS_REDACT function arguments for one column.</summary>

@@ -17,7 +17,7 @@ public class OracleMaskingProviderTests
 
     private static MaskingPlan Plan(params MaskingRule[] rules) => new()
     {
-        Profile = new() { Users = [new() { UserName = "APP_ADMIN" }], Rules = [.. rules] },
+        Profile = new() { Rules = [.. rules] },
         Schema = new()
         {
             Tables =
@@ -77,6 +77,21 @@ public class OracleMaskingProviderTests
         Assert.Contains("regexp_pattern => '^.*$',\n    regexp_replace_string => '*'''", Args(MaskFunctionType.Custom, text));
         Assert.Equal("    function_type => DBMS_REDACT.RANDOM", Args(MaskFunctionType.Random, number));
         Assert.Equal("    function_type => DBMS_REDACT.FULL", Args(MaskFunctionType.Email, number));
+    }
+
+    [Fact]
+    public void Expression_IsTrueForTheMaskedUsersOfEachScope()
+    {
+        var warnings = new List<string>();
+        string Expression(MaskingScope scope, params string[] users) => OracleMaskingProvider.BuildExpression(
+            new() { Profile = new() { Scope = scope, Users = [.. users.Select(u => new ProfileUser { UserName = u })] } }, warnings);
+
+        Assert.Equal("SYS_CONTEXT('USERENV','SESSION_USER') NOT IN ('APP_ADMIN','O''NEIL')", Expression(MaskingScope.AllExcept, "APP_ADMIN", "O'NEIL"));
+        Assert.Equal("1=1", Expression(MaskingScope.AllExcept));
+        Assert.Empty(warnings);
+        Assert.Equal("SYS_CONTEXT('USERENV','SESSION_USER') IN ('ANALYST')", Expression(MaskingScope.OnlyListed, "ANALYST"));
+        Assert.Equal("1=0", Expression(MaskingScope.OnlyListed));
+        Assert.Equal(["No users selected: the policy will not redact data for anybody."], warnings);
     }
 
     [Fact]
