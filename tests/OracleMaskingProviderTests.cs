@@ -1,7 +1,6 @@
 using Oracle.ManagedDataAccess.Client;
 using StingrayDbMasking.Configuration;
 using StingrayDbMasking.Models;
-using StingrayDbMasking.Oracle;
 
 namespace StingrayDbMasking.Oracle.Tests;
 
