@@ -32,7 +32,7 @@ public sealed class OracleStandInCommand(string user) : SqliteCommand
 
     /// <summary>
     /// ADD_POLICY, and ALTER_POLICY with ADD_COLUMN, add the column with its function type;
-    /// DROP_POLICY deletes the table's columns, none being no error.
+    /// DROP_POLICY deletes the table's columns, and a missing policy is no error.
     /// </summary>
     private string Redact(string block)
     {
