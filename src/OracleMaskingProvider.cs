@@ -54,7 +54,7 @@ public sealed class OracleMaskingProvider : MaskingProviderBase
 
         // Only schemas not maintained by Oracle are read. Hidden columns, nested and secondary
         // tables, and recycle-bin (BIN$) tables are left out.
-        var rows2 = await QueryAsync(connection, """
+        var columns = await QueryAsync(connection, """
             SELECT c.OWNER, c.TABLE_NAME, c.COLUMN_NAME, c.DATA_TYPE, c.DATA_LENGTH, c.NULLABLE, c.COLUMN_ID, c.VIRTUAL_COLUMN
             FROM ALL_TAB_COLS c
             JOIN ALL_TABLES t ON t.OWNER = c.OWNER AND t.TABLE_NAME = c.TABLE_NAME
@@ -75,7 +75,7 @@ public sealed class OracleMaskingProvider : MaskingProviderBase
                 // spatial object types.
                 var unsupported = type.Contains("LONG") || type == "BFILE" || type == "XMLTYPE" || type.StartsWith("SDO_");
 
-                return (owner, table, new ColumnInfo
+                return (owner, table, column: new ColumnInfo
                 {
                     Name = name,
                     DataType = type,
@@ -96,11 +96,11 @@ public sealed class OracleMaskingProvider : MaskingProviderBase
             Provider = Type,
             DatabaseName = connection.DataSource ?? connection.Database,
             ServerVersion = serverVersion,
-            Tables = rows2.GroupBy(x => (x.owner, x.table)).Select(g => new TableInfo
+            Tables = columns.GroupBy(x => (x.owner, x.table)).Select(g => new TableInfo
             {
                 Schema = g.Key.owner,
                 Name = g.Key.table,
-                Columns = g.Select(x => x.Item3).ToList(),
+                Columns = g.Select(x => x.column).ToList(),
             }).ToList(),
         };
     }
