@@ -145,7 +145,7 @@ public sealed class OracleMaskingProvider : MaskingProviderBase
 
         // ValidRules yields (rule, column, function) tuples. Grouping them by table gives each
         // table exactly one policy.
-        foreach (var tableRules in ValidRules(plan, script.Warnings).GroupBy(r => (r.Item1.Schema, r.Item1.Table)))
+        foreach (var tableRules in ValidRules(plan, script.Warnings).GroupBy(r => (r.rule.Schema, r.rule.Table)))
         {
             var (schema, table) = tableRules.Key;
             var policy = PolicyName(table);

@@ -75,7 +75,7 @@ public abstract class MaskingProviderBase
     /// The profile's rules whose column is in the plan's schema and maskable; each other rule
     /// adds a warning.
     /// </summary>
-    protected static IEnumerable<(MaskingRule, ColumnInfo, MaskFunction)> ValidRules(MaskingPlan plan, List<string> warnings)
+    protected static IEnumerable<(MaskingRule rule, ColumnInfo column, MaskFunction function)> ValidRules(MaskingPlan plan, List<string> warnings)
     {
         foreach (var rule in plan.Profile.Rules)
         {
