@@ -89,13 +89,11 @@ public sealed class OracleMaskingProvider : MaskingProviderBase
                 });
             }, ct);
 
-        var serverVersion = (connection as OracleConnection)?.ServerVersion;
-
         return new DatabaseSchema
         {
             Provider = Type,
             DatabaseName = connection.DataSource ?? connection.Database,
-            ServerVersion = serverVersion,
+            ServerVersion = (connection as OracleConnection)?.ServerVersion,
             Tables = columns.GroupBy(x => (x.owner, x.table)).Select(g => new TableInfo
             {
                 Schema = g.Key.owner,
@@ -112,10 +110,9 @@ public sealed class OracleMaskingProvider : MaskingProviderBase
         // If DBA_SYS_PRIVS cannot be read, only SYS is flagged as seeing real data.
         try
         {
-            var list = await QueryAsync(connection,
+            exempt.UnionWith(await QueryAsync(connection,
                 "SELECT GRANTEE FROM DBA_SYS_PRIVS WHERE PRIVILEGE = 'EXEMPT REDACTION POLICY'",
-                r => GetString(r, 0)!, ct);
-            exempt.UnionWith(list);
+                r => GetString(r, 0)!, ct));
         }
         catch (OracleException) { /* requires SELECT_CATALOG_ROLE */ }
 
@@ -213,8 +210,7 @@ public sealed class OracleMaskingProvider : MaskingProviderBase
 
         // The query runs in the connection's own session, so the rows show whatever redaction
         // applies to that user.
-        var cmd = connection.CreateCommand();
-        await using var _ = cmd;
+        await using var cmd = connection.CreateCommand();
         // Quoted identifiers keep mixed-case and reserved names intact. The row count is clamped,
         // for example 0 becomes 1 and 5000 becomes 1000.
         cmd.CommandText = $"SELECT * FROM {Q(table.Schema)}.{Q(table.Name)} FETCH FIRST {Math.Clamp(maxRows, 1, 1000)} ROWS ONLY";
